@@ -4,7 +4,7 @@ namespace MelleVia.Aop
 {
     /// <summary>
     /// Keeps items per key the way <see cref="MetaCache"/> does: reads take no lock, the first item for a key stays.
-    /// Each closed type, such as <see cref="TypeCache"/>, has a dictionary of its own.
+    /// Each set of type arguments, such as that of <see cref="TypeCache"/>, has a dictionary of its own.
     /// </summary>
     public abstract class Cache<TKey, TValue>
     {
