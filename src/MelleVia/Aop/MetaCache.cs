@@ -54,8 +54,8 @@ namespace MelleVia.Aop
                 var methodInfos = new List<MetaMethodInfo>();
 
                 // GetMethods returns public methods only, including inherited ones.
-                var methodss = type.GetMethods();
-                foreach (var methodInfo in methodss)
+                var methods = type.GetMethods();
+                foreach (var methodInfo in methods)
                 {
                     //获取装饰器
                     var filters = methodInfo.GetCustomAttributes(typeof(IDecoratorFilter), true) as IDecoratorFilter[];

@@ -39,7 +39,7 @@ namespace MelleVia.Aop
                 var codeGenerator = builder.CreateMethodCodeGenerator(typeBuilder, methodInfo.Method);
 
                 var ps = methodInfo.Method.GetParameters();
-                var ifCondition = codeGenerator.DefineLabel();
+                var forCondition = codeGenerator.DefineLabel();
                 var forStart = codeGenerator.DefineLabel();
                 var rawTypeLocal = codeGenerator.DeclareLocal(typeType);
                 var methodInfoLocal = codeGenerator.DeclareLocal(methodInfoType);
@@ -122,7 +122,7 @@ namespace MelleVia.Aop
                 codeGenerator.Stloc(iLocal);
                 // Jump to the test first so that an empty filter array skips the loop body, like a
                 // while loop.
-                codeGenerator.Br(ifCondition);
+                codeGenerator.Br(forCondition);
 
                 codeGenerator.MarkLabel(forStart);
                 codeGenerator.Ldloc(filtersLocal);
@@ -150,7 +150,7 @@ namespace MelleVia.Aop
                 codeGenerator.Stloc(iLocal);
 
 
-                codeGenerator.MarkLabel(ifCondition);
+                codeGenerator.MarkLabel(forCondition);
                 codeGenerator.Ldloc(iLocal);
                 codeGenerator.Ldloc(filtersLocal);
                 codeGenerator.Ldlen();
@@ -164,7 +164,7 @@ namespace MelleVia.Aop
                 codeGenerator.Ldloc(parametersLocal);
                 // The outermost invoker gets the same argument array the filters saw, so changes a
                 // filter makes to its entries reach the call.
-                codeGenerator.Call(genericInvokeInvokerMethodInfo);
+                codeGenerator.Call(genericInvokerInvokeMethodInfo);
 
                 //只返回Object
                 if (methodInfo.Method.ReturnType != voidType && methodInfo.Method.ReturnType != objectType)
@@ -319,7 +319,7 @@ namespace MelleVia.Aop
         private static readonly MethodInfo createGenericInvokerMethodInfo = thisType.GetMethod("CreateGenericInvoker");
         private static readonly MethodInfo findMetaMethodInfoMethodInfo = thisType.GetMethod("FindMetaMethodInfo");
 
-        private static readonly MethodInfo genericInvokeInvokerMethodInfo = genericInvokerType.GetMethod("Invoke");
+        private static readonly MethodInfo genericInvokerInvokeMethodInfo = genericInvokerType.GetMethod("Invoke");
         #endregion
     }
 }
