@@ -22,8 +22,7 @@ namespace MelleVia.Aop
 
         public TypeBuilder CreateTypeBuilder(Type type)
         {
-            TypeBuilder tb = MainModuleBuilder.DefineType(type.Name + "_" + Guid.NewGuid().ToString(), TypeAttributes.Public, type);
-            return tb;
+            return MainModuleBuilder.DefineType(type.Name + "_" + Guid.NewGuid().ToString(), TypeAttributes.Public, type);
         }
 
         public CodeGenerator CreateMethodCodeGenerator(TypeBuilder typeBuilder, MethodInfo method)

@@ -25,7 +25,6 @@ namespace MelleVia.Aop
             var typeBuilder = builder.CreateTypeBuilder(rawType);
 
             var typeInfo = MetaCache.Get(rawType);
-            var getRawTypeMethod = rawType.GetMethod("GetType");
 
             foreach (var methodInfo in typeInfo.Methods)
             {
@@ -184,9 +183,7 @@ namespace MelleVia.Aop
                 #endregion
             }
             // Finishes the type. No more methods can be defined on this builder after this.
-            var result = typeBuilder.CreateType();
-
-            return result;
+            return typeBuilder.CreateType();
         }
         /// <summary>
         /// 创建目标类型的创建者
@@ -229,8 +226,7 @@ namespace MelleVia.Aop
         {
             // The first call for a type builds and emits it; later calls reuse the cached creator.
             var creater = CreateTypeInvoker(typeof(T));
-            var instance = (T)creater();
-            return instance;
+            return (T)creater();
         }
         /// <summary>
         /// 生成本地调用器
@@ -265,8 +261,7 @@ namespace MelleVia.Aop
         public static MetaMethodInfo FindMetaMethodInfo(MetaMethodInfo[] methods, MethodInfo method)
         {
             // Matches by MethodInfo equality and returns the first hit, or null.
-            var result = methods.FirstOrDefault(m => m.Method == method);
-            return result;
+            return methods.FirstOrDefault(m => m.Method == method);
         }
 
         #region static property...
