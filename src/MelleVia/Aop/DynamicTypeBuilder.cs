@@ -28,7 +28,7 @@ namespace MelleVia.Aop
         public CodeGenerator CreateMethodCodeGenerator(TypeBuilder typeBuilder, MethodInfo method)
         {  
             CodeGenerator generator = new CodeGenerator(typeBuilder, method.Name
-                                        , MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig | MethodAttributes.Virtual
+                                        , MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.Virtual
                                         , CallingConventions.HasThis, method.ReturnType, method.GetParameters().Select(e=>e.ParameterType).ToArray());
 
              typeBuilder.DefineMethodOverride(generator.CurrentMethod, method); 

@@ -106,7 +106,7 @@ namespace MelleVia.Aop
                         // Value types must be boxed before they go into the object array.
                         codeGenerator.Box(ps[j].ParameterType);
                     }
-                    codeGenerator.Stelem(typeType);//object[]
+                    codeGenerator.Stelem(objectType);//object[]
                 }
 
                 codeGenerator.Ldloc(metaMethodInfoLocal);
